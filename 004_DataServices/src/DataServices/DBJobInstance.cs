@@ -24,7 +24,7 @@ namespace NQueue.DataServices {
                 jobInstance.InstanceTTLTimeSpan = instanceTTLTimeSpan;
                 jobInstance.JobParameters = jobParameters;
                 jobInstance.JobInstanceID = (int)p.Value;
-                jobInstance.JobInstanceState = NQueue.Entities.JobInstanceStates.NotStarted;
+                jobInstance.JobInstanceState = NQueue.Entities.JobInstanceStates.Enabled;
                 jobInstance.IsSingleton = isSingleton;
                 return jobInstance;
             }

@@ -66,8 +66,8 @@ namespace NQueue.Entities
     public enum ScheduleProcessingDueResults
     {
         NotDue=0,
-        Due=1,
-        Overdue=2,
+        DueNow=1,
+        OverDue=2,
     }
 
 }

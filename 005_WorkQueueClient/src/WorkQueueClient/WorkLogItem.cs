@@ -63,11 +63,11 @@ namespace NQueue.Entities
             switch (workLogTypeID)
             {
                 case 1:
-                    return WorkLogTypes.WorkItemProcessingStarted;
+                    return WorkLogTypes.Information;
                 case 2:
-                    return WorkLogTypes.WorkItemProcessingFinished_Success;
+                    return WorkLogTypes.Warning;
                 case 3:
-                    return WorkLogTypes.WorkItemProcessingFinished_Error;
+                    return WorkLogTypes.Error;
 
                 default:
                     throw new InvalidOperationException("Did not recognise work log type for int");

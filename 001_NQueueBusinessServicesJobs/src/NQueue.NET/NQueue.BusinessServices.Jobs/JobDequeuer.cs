@@ -41,7 +41,7 @@ namespace NQueue.BusinessServices.Jobs
 			{
 				Trace.WriteLine("Job instance was disabled, not executing");
 				logger.WriteInfo("Job instance was disabled, not executing");
-				DBWorkQueue.MarkWorkItemComplete(itemToExecute.WorkItemID, ExecutionResults.Skipped);
+				DBWorkQueue.MarkWorkItemComplete(itemToExecute.WorkItemID, ExecutionResults.Disabled);
 				return;
 			}
 
@@ -57,7 +57,7 @@ namespace NQueue.BusinessServices.Jobs
 						//Mark as a duplicate
 						//Only way this could fail would be if another instance of this job is already running
 						logger.WriteInfo(string.Format("Instance was marked as a singleton and the mutex could not be obtained, this processing instance will now end, marking as a duplicate (work item {0}).", itemToExecute.WorkItemID));
-                        DBWorkQueue.MarkWorkItemComplete(itemToExecute.WorkItemID, ExecutionResults.DuplicateOfRunningJob);
+                        DBWorkQueue.MarkWorkItemComplete(itemToExecute.WorkItemID, ExecutionResults.Duplicate);
 						return;
 					}
 					logger.WriteInfo("Mutex obtained");
@@ -80,7 +80,7 @@ namespace NQueue.BusinessServices.Jobs
 				}
 				catch (Exception e)
 				{
-					DBWorkQueue.MarkWorkItemComplete(itemToExecute.WorkItemID, ExecutionResults.ExceptionOccurred);
+					DBWorkQueue.MarkWorkItemComplete(itemToExecute.WorkItemID, ExecutionResults.Failure);
 					logger.WriteError("Error executing work item " + itemToExecute.JobName, e);
 				}
 			}

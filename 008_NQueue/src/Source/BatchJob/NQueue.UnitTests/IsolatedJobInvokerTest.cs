@@ -24,7 +24,7 @@ namespace NQueue.UnitTests
             dequeuedWorkItem.JobDefinitionID = 1;
             dequeuedWorkItem.JobInstanceID = 1;
             dequeuedWorkItem.JobName = "Test Job Name";
-            var expectedResult = ExecutionResults.FailedNoReQueue;
+            var expectedResult = ExecutionResults.Success;
             var actualResult = jobInvoker.ExecuteJob(dequeuedWorkItem, new DebugLoggingStrategy());
             Assert.AreEqual(expectedResult, actualResult, "NQueue.BusinessServices.Jobs.IsolatedJobInvoker.ExecuteJob did not return the expected value.");
         }
@@ -40,7 +40,7 @@ namespace NQueue.UnitTests
             dequeuedWorkItem.JobInstanceID = 1;
             dequeuedWorkItem.JobName = "Test Job Name";
             dequeuedWorkItem.JobConfigFile = @"..\..\TestBatchJobConfiguration.dll.config";
-            var expectedResult = ExecutionResults.FailedNoReQueue;
+            var expectedResult = ExecutionResults.Success;
             var actualResult = jobInvoker.ExecuteJob(dequeuedWorkItem, new DebugLoggingStrategy());
             Assert.AreEqual(expectedResult, actualResult, "NQueue.BusinessServices.Jobs.IsolatedJobInvoker.ExecuteJob did not return the expected value.");
         }

@@ -15,7 +15,7 @@ namespace NQueue.UnitTests
         private JobInstance _testJobInstance;
         private DateTime _dateInPast;
 
-        [TestFixtureSetUp]
+        [OneTimeSetUp]
         public void MyClassInitialize()
         {
             var jobParams = string.Format("<ParameteredJobTypeParameters><Param1>{0}</Param1><Param2>{1}</Param2></ParameteredJobTypeParameters>", 2, 2);
@@ -29,7 +29,7 @@ namespace NQueue.UnitTests
             _dateInPast = DateTime.Now.AddMinutes(-1);
         }
 
-        [TestFixtureTearDown]
+        [OneTimeTearDown]
         public void MyClassCleanup()
         {
             DBJobInstance.DeleteJobInstance(_testJobInstance.JobInstanceID);

@@ -14,7 +14,7 @@ namespace NQueue.UnitTests
         private JobDefinition _testJobDef;
         private JobInstance _testJobInstance;
 
-        [TestFixtureSetUp]
+        [OneTimeSetUp]
         public void MyClassInitialize()
         {
             var jobParams = string.Format("<ParameteredJobTypeParameters><Param1>{0}</Param1><Param2>{1}</Param2></ParameteredJobTypeParameters>", 2, 2);
@@ -27,7 +27,7 @@ namespace NQueue.UnitTests
             _testJobInstance = DBJobInstance.InsertJobInstance(_testJobDef.JobDefinitionID, "Job inst" + Guid.NewGuid(), _testHost.HostID, new TimeSpan(1, 15, 00), jobParams, false);
         }
 
-        [TestFixtureTearDown]
+        [OneTimeTearDown]
         public void MyClassCleanup()
         {
             DBJobInstance.DeleteJobInstance(_testJobInstance.JobInstanceID);

@@ -13,7 +13,7 @@ namespace NQueue.UnitTests.DataServices
 		private Host _testHost;
 		private HostInstance _testHostInstance;
 
-		[TestFixtureSetUp]
+		[OneTimeSetUp]
 		public void MyClassInitialize()
 		{
 			string newHostName = "TestHost " + Guid.NewGuid().ToString();
@@ -21,7 +21,7 @@ namespace NQueue.UnitTests.DataServices
 			_testHost = DBHost.InsertHost( newHostName );
 			_testHostInstance = DBHostInstance.InsertHostInstance( _testHost.HostID, newServerName );
 		}
-		[TestFixtureTearDown]
+		[OneTimeTearDown]
 		public void MyClassCleanup()
 		{
 			DBHostInstance.DeleteHostInstance( _testHostInstance.HostInstanceID );

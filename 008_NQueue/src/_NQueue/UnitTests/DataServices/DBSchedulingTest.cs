@@ -19,7 +19,7 @@ namespace NQueue.UnitTests.DataServices
 		private JobDefinition _testJobDef;
 		private JobInstance _testJobInstance;
 
-		[TestFixtureSetUp]
+		[OneTimeSetUp]
 		public void MyClassInitialize()
 		{
 			string newParams = @"<ParameteredJobTypeParameters><Param1>" + 2.ToString() + "</Param1>" + 
@@ -34,7 +34,7 @@ namespace NQueue.UnitTests.DataServices
 				"Job inst" + Guid.NewGuid().ToString(), _testHost.HostID, new TimeSpan( 1, 15, 0 ), newParams, false );
 		}
 		
-		[TestFixtureTearDown]
+		[OneTimeTearDown]
 		public void MyClassCleanup()
 		{
 			DBJobInstance.DeleteJobInstance( _testJobInstance.JobInstanceID );

@@ -17,7 +17,7 @@ namespace NQueue.UnitTests.DataServices
 		private HostInstance _testHostInstance;
 		private DateTime _dateInPast;
 
-		[TestFixtureSetUp]
+		[OneTimeSetUp]
 		public void MyClassInitialize()
 		{
 			string newHostName = "TestHost " + Guid.NewGuid().ToString();
@@ -27,7 +27,7 @@ namespace NQueue.UnitTests.DataServices
 			_dateInPast = DateTime.Now.AddMinutes( -1 );
 		}
 
-		[TestFixtureTearDown]
+		[OneTimeTearDown]
 		public void MyClassCleanup()
 		{
 			DBHostInstance.DeleteHostInstance( _testHostInstance.HostInstanceID );

@@ -11,7 +11,7 @@ namespace NQueue.UnitTests.DataServices
         private Host _testHost;
         private HostInstance _testHostInstance;
 
-        [TestFixtureSetUp]
+        [OneTimeSetUp]
         public void MyClassInitialize()
         {
             var hostName = "TestHost " + Guid.NewGuid();
@@ -20,7 +20,7 @@ namespace NQueue.UnitTests.DataServices
             _testHostInstance = DBHostInstance.InsertHostInstance(_testHost.HostID, hostInstanceName);
         }
 
-        [TestFixtureTearDown]
+        [OneTimeTearDown]
         public void MyClassCleanup()
         {
             DBHostInstance.DeleteHostInstance(_testHostInstance.HostInstanceID);
