@@ -56,7 +56,7 @@ namespace NQueue.DataServices {
                     return true;
                 }
                 catch (SqlException ex) {
-                    if (ex.Class == 16 && ex.Message == "Concurrency violation") {
+                    if (ex.Class == 16 && ex.Errors[0].Message == "Concurrency violation") {
                         return false;
                     }
                     else {

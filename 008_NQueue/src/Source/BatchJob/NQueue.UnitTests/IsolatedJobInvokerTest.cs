@@ -39,7 +39,7 @@ namespace NQueue.UnitTests
             dequeuedWorkItem.JobDefinitionID = 1;
             dequeuedWorkItem.JobInstanceID = 1;
             dequeuedWorkItem.JobName = "Test Job Name";
-            dequeuedWorkItem.JobConfigFile = @"..\..\TestBatchJobConfiguration.dll.config";
+            dequeuedWorkItem.JobConfigFile = @"../../TestBatchJobConfiguration.dll.config";
             var expectedResult = ExecutionResults.Success;
             var actualResult = jobInvoker.ExecuteJob(dequeuedWorkItem, new DebugLoggingStrategy());
             Assert.AreEqual(expectedResult, actualResult, "NQueue.BusinessServices.Jobs.IsolatedJobInvoker.ExecuteJob did not return the expected value.");

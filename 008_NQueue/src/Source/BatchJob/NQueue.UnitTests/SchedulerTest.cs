@@ -45,7 +45,7 @@ namespace NQueue.UnitTests
             Assert.IsNull(scheduleType.ProcessingHostInstanceID);
 
             var schedParams =
-                "<DailyScheduleProcessorParameters><DailyProcessVariant>EveryDay</DailyProcessVariant><EveryNDaysFrequency>0</EveryNDaysFrequency><StartDateAndTime>2008-04-22T00:30:33.0000000+01:00</StartDateAndTime></DailyScheduleProcessorParameters>";
+                "<DailyScheduleProcessorParameters><DailyProcessVariant>EveryDay</DailyProcessVariant><EveryNDaysFrequency>0</EveryNDaysFrequency><StartDateAndTime>2008-04-22T00:30:33</StartDateAndTime></DailyScheduleProcessorParameters>";
             var instanceScheduleID = DBJobInstance.InsertInstanceSchedule(_testJobInstance.JobInstanceID, scheduleType.ScheduleTypeID, schedParams);
             try
             {
