@@ -124,9 +124,9 @@ namespace NQueue.BusinessServices.Scheduling.ScheduleProcessors
           case DailyScheduleProcessorParameters.DayVariant.EveryNDays :            
             if (scheduleParameters.StartDateAndTime.Date <= DateTime.Now)
             {
-              if (schedule.InstanceScheduleLastRun.HasValue )
+              // a schedule that has never run is due now
               {
-                if ( DateTime.Now.Subtract(schedule.InstanceScheduleLastRun.Value).TotalDays >= 
+                if ( !schedule.InstanceScheduleLastRun.HasValue || DateTime.Now.Subtract(schedule.InstanceScheduleLastRun.Value).TotalDays >= 
                                         scheduleParameters.EveryNDaysFrequency ) 
                 {
                   // enqueue this item                

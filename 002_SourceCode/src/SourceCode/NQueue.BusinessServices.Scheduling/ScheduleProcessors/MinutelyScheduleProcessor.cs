@@ -133,9 +133,9 @@ namespace NQueue.BusinessServices.Scheduling.ScheduleProcessors
       // deal with this schedule         
       if (scheduleParameters.StartDateAndTime.Date <= DateTime.Now)
       {               
-        if (schedule.InstanceScheduleLastRun.HasValue)
+        // a schedule that has never run is due now
         {
-          if (DateTime.Now.Subtract(schedule.InstanceScheduleLastRun.Value).TotalMinutes >=
+          if (!schedule.InstanceScheduleLastRun.HasValue || DateTime.Now.Subtract(schedule.InstanceScheduleLastRun.Value).TotalMinutes >=
                          scheduleParameters.EveryNMinutes)
           {
             // enqueue it for now
