@@ -1,5 +1,7 @@
 using System;
 using NUnit.Framework;
+using NQueue.Client.DataServices;
+using NQueue.Client.Entities;
 using NQueue.BusinessServices.Jobs;
 using NQueue.DataServices;
 using NQueue.Entities;
@@ -84,6 +86,100 @@ namespace NQueue.UnitTests
                 Common.ExecuteNonQuery(string.Format("delete from worklog where workitemid in (select workitemid from workqueue where jobinstanceid = {0})", _testJobInstance.JobInstanceID));
                 Common.ExecuteNonQuery("delete from WorkQueue where JobInstanceID = " + _testJobInstance.JobInstanceID);
             }
+        }
+        [Test]
+        public void DisabledInstanceEndsDisabledWithoutRunning()
+        {
+            var instance = InsertInstance(typeof(ParameteredJobType), 2, 2, false);
+            try
+            {
+                JobManager.UpdateJobInstanceState(instance.JobInstanceID, JobInstanceStates.Disabled);
+                var item = EnqueueAndExecute(instance);
+                Assert.AreEqual(WorkItemStatus.Disabled, item.WorkItemStatus);
+                Assert.IsFalse(DBWorkLogReader.GetLogsForWorkQueueItem(item.WorkItemID).Exists(l => l.StatusDescription.StartsWith("Starting job")));
+            }
+            finally
+            {
+                DeleteInstance(instance);
+            }
+        }
+
+        [Test]
+        public void SingletonWhoseMutexIsHeldEndsDuplicate()
+        {
+            var instance = InsertInstance(typeof(ParameteredJobType), 2, 2, true);
+            var connectionString = NQueue.Client.DataServices.DBCommon.ReadConnectionString("cnn.NQueue");
+            int? mutexID;
+            Assert.IsTrue(DBMutex.ObtainMutex(connectionString, instance.JobInstanceName, "OtherServer", new TimeSpan(0, 5, 0), out mutexID));
+            try
+            {
+                Assert.AreEqual(WorkItemStatus.Duplicate, EnqueueAndExecute(instance).WorkItemStatus);
+            }
+            finally
+            {
+                DBMutex.DeleteMutex(connectionString, mutexID.Value, "OtherServer");
+                DeleteInstance(instance);
+            }
+        }
+
+        [Test]
+        public void JobThatThrowsEndsFailedWithAnErrorLogged()
+        {
+            var instance = InsertInstance(typeof(VerboseJobType), 1, 2, false);
+            try
+            {
+                var item = EnqueueAndExecute(instance);
+                Assert.AreEqual(WorkItemStatus.Failed, item.WorkItemStatus);
+                var error = DBWorkLogReader.GetLogsForWorkQueueItem(item.WorkItemID).Find(l => l.WorkLogType == WorkLogTypes.Error && l.ExceptionStackTrace != "");
+                Assert.IsNotNull(error);
+                StringAssert.Contains("ERROR exception message", error.ExceptionStackTrace);
+            }
+            finally
+            {
+                DeleteInstance(instance);
+            }
+        }
+
+        [Test]
+        public void WorkLogReaderGivesTheRunItemAndItsLog()
+        {
+            var instance = InsertInstance(typeof(VerboseJobType), 2, 2, false);
+            try
+            {
+                var item = EnqueueAndExecute(instance);
+                Assert.AreEqual(WorkItemStatus.Completed, item.WorkItemStatus);
+                Assert.AreEqual(_testHostInstance.HostInstanceID, item.HostInstanceID);
+                Assert.IsNotNull(item.DateWorkCompleted);
+                var logs = DBWorkLogReader.GetLogsForWorkQueueItem(item.WorkItemID);
+                Assert.IsTrue(logs.TrueForAll(l => l.WorkItemID == item.WorkItemID));
+                Assert.IsTrue(logs.Exists(l => l.WorkLogType == WorkLogTypes.Information && l.StatusDescription == "Started verbose job"));
+                Assert.AreEqual(WorkLogTypes.Warning, logs.Find(l => l.StatusDescription == "Having a sleep").WorkLogType);
+            }
+            finally
+            {
+                DeleteInstance(instance);
+            }
+        }
+
+        private JobInstance InsertInstance(Type jobType, int param1, int param2, bool isSingleton)
+        {
+            var jobParams = string.Format("<ParameteredJobTypeParameters><Param1>{0}</Param1><Param2>{1}</Param2></ParameteredJobTypeParameters>", param1, param2);
+            var jobDef = DBJobDefinition.InsertJobDefinition("Job def " + Guid.NewGuid(), "JobDesc", jobType.Assembly.FullName, jobType.FullName, "");
+            return DBJobInstance.InsertJobInstance(jobDef.JobDefinitionID, "Job inst" + Guid.NewGuid(), _testHost.HostID, new TimeSpan(0, 15, 0), jobParams, isSingleton);
+        }
+
+        private void DeleteInstance(JobInstance instance)
+        {
+            DBJobInstance.DeleteJobInstance(instance.JobInstanceID);
+            DBJobDefinition.DeleteJobDefinition(instance.JobDefinitionID);
+        }
+
+        /// <summary>Enqueues a work item for the instance, runs the dequeuer, and reads the item back.</summary>
+        private WorkQueueItem EnqueueAndExecute(JobInstance instance)
+        {
+            DBWorkQueue.EnqueueWorkItem(instance.JobInstanceID, _dateInPast);
+            JobDequeuer.Execute(_testHostInstance.HostInstanceID);
+            return DBWorkLogReader.GetWorkQueueForJobInstance(instance.JobInstanceID)[0];
         }
     }
 }
