@@ -198,18 +198,8 @@ namespace SqlServerStandIn
 			_failed = false;
 			_inProc = false;
 			Within(() => new Batch(_db, _cn, this).RunText(text));
-			if (_tokens.Length == 0 || _failed) Done(0xFD, (ushort)(_failed ? 2 : 0), 0, 0);
-			else FinalDone();
+			Done(0xFD, (ushort)(_failed ? 2 : 0), 0, 0);
 			Send(0x04);
-		}
-
-		/// <summary>Clears the MORE bit of the last DONE written, or adds a final DONE.</summary>
-		void FinalDone()
-		{
-			byte[] buffer = _tokens.GetBuffer();
-			long at = _tokens.Length - 13;
-			if (at >= 0 && buffer[at] == 0xFD) buffer[at + 1] &= 0xFE;
-			else Done(0xFD, 0, 0, 0);
 		}
 
 		void Rpc(byte[] message)
@@ -244,7 +234,7 @@ namespace SqlServerStandIn
 				else
 				{
 					Procedure proc;
-					lock (_db.Procedures) _db.Procedures.TryGetValue(name.Replace("dbo.", ""), out proc);
+					lock (_db.Procedures) _db.Procedures.TryGetValue(name, out proc);
 					if (proc == null) { Error(new SqlError("Could not find stored procedure '" + name + "'.", 2812)); return; }
 					var arguments = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 					for (int i = 0; i < names.Count; i++) if (!defaults[i]) arguments[names[i]] = values[i];
@@ -291,19 +281,9 @@ namespace SqlServerStandIn
 					r.ReadByte();
 					int len = r.ReadByte();
 					if (len == 0) return null;
-					if (len == 4) { int d = r.ReadUInt16(); int m = r.ReadUInt16(); return new DateTime(1900, 1, 1).AddDays(d).AddMinutes(m); }
 					int days = r.ReadInt32();
 					return Dates.FromTds(days, r.ReadInt32());
 				}
-				case 0x6D: // FLTN
-				{
-					r.ReadByte();
-					int len = r.ReadByte();
-					return len == 0 ? null : len == 4 ? r.ReadSingle() : (object)r.ReadDouble();
-				}
-				case 0x24: // GUID
-					r.ReadByte();
-					return r.ReadByte() == 0 ? null : (object)new Guid(r.ReadBytes(16));
 				case 0xE7: case 0xEF: case 0xA7: case 0xAF: // NVARCHAR, NCHAR, VARCHAR, CHAR
 				{
 					bool unicode = type == 0xE7 || type == 0xEF;
@@ -325,15 +305,6 @@ namespace SqlServerStandIn
 						data = r.ReadBytes(len);
 					}
 					return unicode ? Encoding.Unicode.GetString(data) : Encoding.Latin1.GetString(data);
-				}
-				case 0x63: case 0x23: // NTEXT, TEXT
-				{
-					r.ReadInt32();
-					r.ReadBytes(5);
-					int len = r.ReadInt32();
-					if (len < 0) return null;
-					byte[] data = r.ReadBytes(len);
-					return type == 0x63 ? Encoding.Unicode.GetString(data) : Encoding.Latin1.GetString(data);
 				}
 				default:
 					throw new InvalidDataException("TDS parameter type not supported: 0x" + type.ToString("X2"));
@@ -385,7 +356,6 @@ namespace SqlServerStandIn
 					case SqlType.Bit: _w.Write((byte)0x68); _w.Write((byte)1); break;
 					case SqlType.DateTime: _w.Write((byte)0x6F); _w.Write((byte)8); break;
 					case SqlType.Guid: _w.Write((byte)0x24); _w.Write((byte)16); break;
-					case SqlType.Float: _w.Write((byte)0x6D); _w.Write((byte)8); break;
 					default: _w.Write((byte)0xE7); _w.Write((ushort)0xFFFF); _w.Write(new byte[] { 0x09, 0x04, 0xD0, 0x00, 0x34 }); break;
 				}
 				BVarChar(result.Names[i]);
@@ -415,7 +385,6 @@ namespace SqlServerStandIn
 					_w.Write((byte)8); _w.Write(days); _w.Write(ticks);
 					break;
 				case SqlType.Guid: _w.Write((byte)16); _w.Write(Guid.Parse(Convert.ToString(v)).ToByteArray()); break;
-				case SqlType.Float: _w.Write((byte)8); _w.Write(Convert.ToDouble(v, CultureInfo.InvariantCulture)); break;
 				default:
 					byte[] data = Encoding.Unicode.GetBytes(v as string ?? Convert.ToString(v, CultureInfo.InvariantCulture));
 					_w.Write((ulong)data.Length);

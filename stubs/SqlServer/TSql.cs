@@ -12,7 +12,7 @@ using Microsoft.Data.Sqlite;
 
 namespace SqlServerStandIn
 {
-	enum SqlType { Int, BigInt, Bit, DateTime, NVarChar, Guid, Float }
+	enum SqlType { Int, BigInt, Bit, DateTime, NVarChar, Guid }
 
 	class ResultSet
 	{
@@ -102,10 +102,7 @@ namespace SqlServerStandIn
 				double n = Convert.ToDouble(number, CultureInfo.InvariantCulture);
 				switch (part.ToLowerInvariant())
 				{
-					case "day": case "dd": case "d": d = d.AddDays(n); break;
-					case "hour": case "hh": d = d.AddHours(n); break;
 					case "minute": case "mi": case "n": d = d.AddMinutes(n); break;
-					case "second": case "ss": case "s": d = d.AddSeconds(n); break;
 					default: throw new SqlError("DATEADD part not supported: " + part);
 				}
 				return Dates.Text(d);
@@ -145,10 +142,10 @@ namespace SqlServerStandIn
 		public void RunText(string text)
 		{
 			text = Regex.Replace(text, @"^(\s*--[^\n]*\n)+", "");
-			var m = Regex.Match(text, @"^\s*CREATE\s+PROC(EDURE)?\s+([\w.\[\]]+)(.*?)\bAS\b(.*)$", RegexOptions.Singleline | RegexOptions.IgnoreCase);
+			var m = Regex.Match(text, @"^\s*CREATE\s+PROC(EDURE)?\s+([\w.]+)(.*?)\bAS\b(.*)$", RegexOptions.Singleline | RegexOptions.IgnoreCase);
 			if (m.Success)
 			{
-				var proc = new Procedure { Name = m.Groups[2].Value.Replace("[", "").Replace("]", "").Replace("dbo.", ""), Body = Parser.Parse(m.Groups[4].Value) };
+				var proc = new Procedure { Name = m.Groups[2].Value, Body = Parser.Parse(m.Groups[4].Value) };
 				foreach (string p in Parser.SplitTopLevel(m.Groups[3].Value, ','))
 				{
 					var pm = Regex.Match(p, @"^\s*(@\w+)\s+(\w+(?:\s*\([^)]*\))?)(?:\s*=\s*(.+?))?(?:\s+OUT(PUT)?)?\s*$", RegexOptions.Singleline | RegexOptions.IgnoreCase);
@@ -342,9 +339,8 @@ namespace SqlServerStandIn
 			switch (sample)
 			{
 				case long l: return l < int.MinValue || l > int.MaxValue ? SqlType.BigInt : SqlType.Int;
-				case double _: return SqlType.Float;
 				case string _: return SqlType.NVarChar;
-				default: return declared == "TEXT" ? SqlType.NVarChar : declared == "REAL" ? SqlType.Float : SqlType.Int;
+				default: return declared == "TEXT" ? SqlType.NVarChar : SqlType.Int;
 			}
 		}
 
@@ -388,10 +384,9 @@ namespace SqlServerStandIn
 					while (i < s.Length) { if (s[i] == '\'') { if (i + 1 < s.Length && s[i + 1] == '\'') i += 2; else break; } else i++; }
 					i++;
 				}
-				else if (char.IsLetterOrDigit(c) || c == '@' || c == '_' || c == '#' || c == '[')
+				else if (char.IsLetterOrDigit(c) || c == '@' || c == '_' || c == '#')
 				{
-					if (c == '[') { int e = s.IndexOf(']', i); i = e < 0 ? s.Length : e + 1; }
-					else while (i < s.Length && (char.IsLetterOrDigit(s[i]) || s[i] == '@' || s[i] == '_' || s[i] == '#' || s[i] == '$' || s[i] == '.')) i++;
+					while (i < s.Length && (char.IsLetterOrDigit(s[i]) || s[i] == '@' || s[i] == '_' || s[i] == '#' || s[i] == '$' || s[i] == '.')) i++;
 				}
 				else i++;
 				tokens.Add(new Token { Text = s.Substring(start, Math.Min(i, s.Length) - start), Start = start, End = Math.Min(i, s.Length) });
@@ -423,7 +418,7 @@ namespace SqlServerStandIn
 
 		static Stmt ParseStatement(string text, List<Token> t, ref int pos)
 		{
-			if (Is(t, pos, "BEGIN") && !Is(t, pos + 1, "TRAN") && !Is(t, pos + 1, "TRANSACTION"))
+			if (Is(t, pos, "BEGIN"))
 			{
 				pos++;
 				return new BlockStmt { Body = ParseList(text, t, ref pos, true) };
