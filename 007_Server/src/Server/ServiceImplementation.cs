@@ -70,6 +70,8 @@ namespace NQueue.Service.Server {
 				_timersNeedDisposing = false;
 				schedWaitHandle.WaitOne();
 				dequeueWaitHandle.WaitOne();				
+				schedWaitHandle.Close();
+				dequeueWaitHandle.Close();
 			}
 		}
 		#endregion

@@ -26,6 +26,7 @@ namespace NQueueCmd
 					Console.ForegroundColor = ConsoleColor.Red;
 					Console.WriteLine("Incorrect number of parameters supplied; " + args.Length.ToString());
 					Usage();
+					Environment.ExitCode = 1;
 				}
 				else
 				{

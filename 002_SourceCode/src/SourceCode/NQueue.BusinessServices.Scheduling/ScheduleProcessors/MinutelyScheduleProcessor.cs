@@ -131,7 +131,7 @@ namespace NQueue.BusinessServices.Scheduling.ScheduleProcessors
       List<WorkItemToEnqueue> itemsToEnqueue = new List<WorkItemToEnqueue>() ;            
 
       // deal with this schedule         
-      if (scheduleParameters.StartDateAndTime.Date <= DateTime.Now)
+      if (scheduleParameters.StartDateAndTime <= DateTime.Now)
       {               
         // a schedule that has never run is due now
         {

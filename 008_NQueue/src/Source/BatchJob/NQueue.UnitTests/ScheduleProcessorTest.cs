@@ -108,6 +108,9 @@ namespace NQueue.UnitTests
         public void ScheduleNotYetStartedIsNotEnqueued()
         {
             Assert.AreEqual(0, Process(new MinutelyScheduleProcessor.MinutelyScheduleParameters { EveryNMinutes = 1, StartDateAndTime = DateTime.Now.AddDays(1) }, null));
+
+            CreateJobInstanceAfresh();
+            Assert.AreEqual(0, Process(new MinutelyScheduleProcessor.MinutelyScheduleParameters { EveryNMinutes = 1, StartDateAndTime = DateTime.Now.AddSeconds(30) }, null));
         }
 
         private void CreateJobInstanceAfresh()
