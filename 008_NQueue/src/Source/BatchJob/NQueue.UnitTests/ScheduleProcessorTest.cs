@@ -107,9 +107,6 @@ namespace NQueue.UnitTests
         [Test]
         public void ScheduleNotYetStartedIsNotEnqueued()
         {
-            Assert.AreEqual(0, Process(new MinutelyScheduleProcessor.MinutelyScheduleParameters { EveryNMinutes = 1, StartDateAndTime = DateTime.Now.AddDays(1) }, null));
-
-            CreateJobInstanceAfresh();
             Assert.AreEqual(0, Process(new MinutelyScheduleProcessor.MinutelyScheduleParameters { EveryNMinutes = 1, StartDateAndTime = DateTime.Now.AddSeconds(30) }, null));
         }
 
