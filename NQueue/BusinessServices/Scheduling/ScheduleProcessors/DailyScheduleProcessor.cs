@@ -125,13 +125,11 @@ namespace NQueue.BusinessServices.Scheduling.ScheduleProcessors
             if (scheduleParameters.StartDateAndTime.Date <= DateTime.Now)
             {
               // a schedule that has never run is due now
+              if ( !schedule.InstanceScheduleLastRun.HasValue || DateTime.Now.Subtract(schedule.InstanceScheduleLastRun.Value).TotalDays >= 
+                                      scheduleParameters.EveryNDaysFrequency ) 
               {
-                if ( !schedule.InstanceScheduleLastRun.HasValue || DateTime.Now.Subtract(schedule.InstanceScheduleLastRun.Value).TotalDays >= 
-                                        scheduleParameters.EveryNDaysFrequency ) 
-                {
-                  // enqueue this item                
-                  EnqueueItemForToday(schedule, scheduleParameters.StartDateAndTime , itemsToEnqueue  ) ;
-                }
+                // enqueue this item                
+                EnqueueItemForToday(schedule, scheduleParameters.StartDateAndTime , itemsToEnqueue  ) ;
               }
             }
             break;

@@ -134,17 +134,15 @@ namespace NQueue.BusinessServices.Scheduling.ScheduleProcessors
       if (scheduleParameters.StartDateAndTime <= DateTime.Now)
       {               
         // a schedule that has never run is due now
+        if (!schedule.InstanceScheduleLastRun.HasValue || DateTime.Now.Subtract(schedule.InstanceScheduleLastRun.Value).TotalMinutes >=
+                       scheduleParameters.EveryNMinutes)
         {
-          if (!schedule.InstanceScheduleLastRun.HasValue || DateTime.Now.Subtract(schedule.InstanceScheduleLastRun.Value).TotalMinutes >=
-                         scheduleParameters.EveryNMinutes)
-          {
-            // enqueue it for now
-            itemsToEnqueue.Add(new WorkItemToEnqueue(schedule.JobInstanceID,
-                                 DateTime.Now )) ;
-            
-            // mark that the schedule has now been processed
-            schedule.JobInstanceScheduleWasJustProcessed = true ;
-          }
+          // enqueue it for now
+          itemsToEnqueue.Add(new WorkItemToEnqueue(schedule.JobInstanceID,
+                               DateTime.Now )) ;
+          
+          // mark that the schedule has now been processed
+          schedule.JobInstanceScheduleWasJustProcessed = true ;
         }
       }
 
