@@ -7,7 +7,7 @@ namespace NQueueCmd
 	{
 		static void Main(string[] args)
 		{
-			ConsoleColor ForegroundColor = Console.ForegroundColor;
+			ConsoleColor OriginalForegroundColor = Console.ForegroundColor;
 
 			try
 			{
@@ -36,14 +36,14 @@ namespace NQueueCmd
 					string ServerAffinity = null; 
 					if (args.Length > 1)
 					{
-						string TempServerAffinity = args[1].ToLower().Trim();
-						if(TempServerAffinity == "(local)")
+						string RequestedServerAffinity = args[1].ToLower().Trim();
+						if(RequestedServerAffinity == "(local)")
 						{
 							ServerAffinity = Environment.MachineName;
 						}
 						else
 						{
-							ServerAffinity = TempServerAffinity;
+							ServerAffinity = RequestedServerAffinity;
 						}
 		
 						if (!JobManager.CanJobInstanceExecuteOnServer(JobInstanceName, ServerAffinity))
@@ -51,7 +51,7 @@ namespace NQueueCmd
 							throw new InvalidOperationException("Cannot enqueue job on this server - the job does not have an active Host Instance running on this server");
 						}
 
-						Console.WriteLine(string.Format("Server affinity set to {0} - job will execute on {1}", TempServerAffinity, ServerAffinity));
+						Console.WriteLine(string.Format("Server affinity set to {0} - job will execute on {1}", RequestedServerAffinity, ServerAffinity));
 					}
 
 					JobManager.EnqueueJobInstanceNow(JobInstanceName, ServerAffinity);
@@ -72,7 +72,7 @@ namespace NQueueCmd
 			}
 			finally
 			{
-				Console.ForegroundColor = ForegroundColor;
+				Console.ForegroundColor = OriginalForegroundColor;
 			}
 		}
 

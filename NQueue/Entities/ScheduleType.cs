@@ -13,7 +13,7 @@ namespace NQueue.Entities
         private DateTime? _nextProcessDue;
         private Int32? _processingHostInstanceID;
         private String _scheduleTypeStrongName;
-        private String _scheduleTypeClassType;
+        private String _scheduleTypeClassName;
 
         #endregion
 
@@ -63,8 +63,8 @@ namespace NQueue.Entities
 
         public String ScheduleTypeClassName
         {
-            get { return _scheduleTypeClassType; }
-            set { _scheduleTypeClassType = value; }
+            get { return _scheduleTypeClassName; }
+            set { _scheduleTypeClassName = value; }
         }
         #endregion
 

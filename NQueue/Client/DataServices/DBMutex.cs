@@ -28,13 +28,13 @@ namespace NQueue.Client.DataServices
 				cnn.Open ();
 				cmd.ExecuteNonQuery ();
 
-				int temp = (int)mutexIDReturn.Value;
-				if (temp == 0) {
+				int returnedMutexID = (int)mutexIDReturn.Value;
+				if (returnedMutexID == 0) {
 					// mutex not obtained!
 					mutexID = null;
 					return false;
 				} else {
-					mutexID = temp;
+					mutexID = returnedMutexID;
 					return true;
 				}
 			}

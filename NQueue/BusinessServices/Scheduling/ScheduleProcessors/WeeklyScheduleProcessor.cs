@@ -175,9 +175,9 @@ namespace NQueue.BusinessServices.Scheduling.ScheduleProcessors
             switch (scheduleParameters.WeeklyProcessVariant)
             {
               case WeeklyScheduleProcessorParameters.WeeklyVariant.DayOfWeek:
-                foreach (DayOfWeek dayOfMonthToRun in scheduleParameters.DaysToProcess )
+                foreach (DayOfWeek dayOfWeekToRun in scheduleParameters.DaysToProcess )
                 {
-                  if (dayOfMonthToRun == DateTime.Now.DayOfWeek)
+                  if (dayOfWeekToRun == DateTime.Now.DayOfWeek)
                   {         
                     EnqueueItemForToday(schedule , scheduleParameters.StartDateAndTime , itemsToEnqueue ) ;
                   }
