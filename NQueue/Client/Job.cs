@@ -16,7 +16,7 @@ namespace NQueue.Client
 
 		public ExecutionResults ExecuteJob(string serialisedParameterInformation, ExecutionContext context)
 		{
-			if ((this.ParametersType) == typeof (string))
+			if (this.ParametersType == typeof (string))
 				this.ParametersObject = serialisedParameterInformation;
 
 			else

@@ -43,8 +43,7 @@ namespace NQueue.UnitTests
 				comm.CommandText = sql;
 				comm.CommandType = CommandType.Text;
 				conn.Open();
-				int retr = (int)comm.ExecuteScalar();
-				return retr;
+				return (int)comm.ExecuteScalar();
 			}
 		}
 
@@ -59,8 +58,7 @@ namespace NQueue.UnitTests
 				if( parameters != null )
 					comm.Parameters.AddRange( parameters );
 				conn.Open();
-				int retr = (int)comm.ExecuteScalar();
-				return retr;
+				return (int)comm.ExecuteScalar();
 			}
 		}
 	}

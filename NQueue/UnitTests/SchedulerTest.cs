@@ -72,8 +72,7 @@ namespace NQueue.UnitTests
         {
             var jobInstanceSchedules = DBJobInstance.GetJobInstanceSchedulesForJobInstance(_testJobInstance.JobInstanceID);
             Assert.AreEqual(1, jobInstanceSchedules.Count);
-            var instSched = jobInstanceSchedules[0];
-            return instSched;
+            return jobInstanceSchedules[0];
         }
     }
 }

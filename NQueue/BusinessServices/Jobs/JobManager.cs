@@ -42,8 +42,7 @@ namespace NQueue.BusinessServices.Jobs
             JobDefinition definition = DBJobDefinition.GetJobDefinition(jobDefinitionID);
             ObjectHandle handle = Activator.CreateInstance(definition.JobAssemblyStrongName, definition.JobClassType);
 
-            Job returnValue = (Job)handle.Unwrap();
-            return returnValue;
+            return (Job)handle.Unwrap();
         }
 
         public static bool CanJobInstanceExecuteOnServer(string jobInstanceName, string serverName)
@@ -57,7 +56,7 @@ namespace NQueue.BusinessServices.Jobs
             //returns true if the server specified can execute
             //the specified job instance.
 
-            serverName = serverName.Trim().ToLower(); ;
+            serverName = serverName.Trim().ToLower();
 
             JobInstance instance = DBJobInstance.GetJobInstance(jobInstanceID);
 

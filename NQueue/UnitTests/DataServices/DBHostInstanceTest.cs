@@ -70,7 +70,7 @@ namespace NQueue.UnitTests.DataServices
 					List<HostInstance> hostInstances = DBHostInstance.GetAllHostInstances( newHost.HostID );
 
 					Assert.AreEqual( 1, hostInstances.Count );
-					HostInstance hostInstanceRetr2 = (HostInstance)hostInstances[0];
+					HostInstance hostInstanceRetr2 = hostInstances[0];
 					Assert.AreEqual( newHostInstance.HostInstanceID, hostInstanceRetr2.HostInstanceID );
 					Assert.AreEqual( newServerName, hostInstanceRetr2.ServerName );
 					Assert.AreEqual( newHost.HostID, hostInstanceRetr2.HostID );
