@@ -14,7 +14,7 @@ namespace NQueue.DataServices
     {
         public static SqlConnection GetConnection()
         {
-            return GetConnection("cnn.NQueue");
+            return GetConnection(NQueue.Client.DataServices.DBCommon.CONNECTIONSTRING_APP_KEY);
         }
 
         public static SqlConnection GetConnection(string databaseKey)

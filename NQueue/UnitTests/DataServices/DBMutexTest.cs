@@ -8,7 +8,7 @@ namespace NQueue.UnitTests.DataServices
     public class DBMutexTest
     {
         private readonly string _machineName = Environment.MachineName;
-        private readonly string _connectionString = DBCommon.ReadConnectionString("cnn.NQueue");
+        private readonly string _connectionString = DBCommon.ReadConnectionString(DBCommon.CONNECTIONSTRING_APP_KEY);
 
         [Test]
         public void GetAndDeleteMutex()
