@@ -169,7 +169,7 @@ namespace NQueue.DataServices {
                 rec.JobInstanceID = results.GetInt32(1);
                 rec.ScheduleTypeID = results.GetInt32(2);
                 if (results.IsDBNull(3)) {
-                    rec. InstanceScheduleLastRun = null;                  
+                    rec.InstanceScheduleLastRun = null;                  
                 }
                 else {
                     rec.InstanceScheduleLastRun = results.GetDateTime(3);
